@@ -439,7 +439,7 @@ namespace EXIFWriter
 				// Get the location of the manifest for this assembly.
 				path = myAssembly.GetModules()[0].FullyQualifiedName;
 				path=Path.GetDirectoryName(path);
-				if( !path.EndsWith("\\") ) path+="\\";
+				if( !path.EndsWith(Path.DirectorySeparatorChar.ToString()) ) path+=Path.DirectorySeparatorChar;
 				// GDI+ offers no public way to create a PropertyItem, so one is taken from an
 				// image file next to the executable and reused as a blank template.
 				Image im1=System.Drawing.Image.FromFile(path+"template.dat");
@@ -506,13 +506,13 @@ namespace EXIFWriter
 		{
 			checkSave();
 			if( openFileDialog.ShowDialog()!=DialogResult.OK ) return;
-			m_fileName=openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf('\\')+1);
-			m_workingDir=openFileDialog.FileName.Substring(0,openFileDialog.FileName.LastIndexOf('\\'));
+			m_fileName=openFileDialog.FileName.Substring(openFileDialog.FileName.LastIndexOf(Path.DirectorySeparatorChar)+1);
+			m_workingDir=openFileDialog.FileName.Substring(0,openFileDialog.FileName.LastIndexOf(Path.DirectorySeparatorChar));
 			OpenPictureFile();
 		}
 		public void ShowPicture(string fileName){
-			m_fileName=fileName.Substring(fileName.LastIndexOf('\\')+1);
-			m_workingDir=fileName.Substring(0,fileName.LastIndexOf('\\'));
+			m_fileName=fileName.Substring(fileName.LastIndexOf(Path.DirectorySeparatorChar)+1);
+			m_workingDir=fileName.Substring(0,fileName.LastIndexOf(Path.DirectorySeparatorChar));
 			OpenPictureFile();
 		}
 		private void OpenPictureFile(){
@@ -589,8 +589,8 @@ namespace EXIFWriter
 			if( picture==null ) return;
 			if( picture=="" ) return;
 			try{
-				m_fileName=picture.Substring(picture.LastIndexOf('\\')+1);
-				m_workingDir=picture.Substring(0,picture.LastIndexOf('\\'));
+				m_fileName=picture.Substring(picture.LastIndexOf(Path.DirectorySeparatorChar)+1);
+				m_workingDir=picture.Substring(0,picture.LastIndexOf(Path.DirectorySeparatorChar));
 				// The picture is opened only when both the folder and the file name parts are
 				// non-empty.
 				if( m_fileName!="" && m_workingDir!="" ) OpenPictureFile();
