@@ -68,5 +68,32 @@ namespace EXIFWriter.Tests
 				Assert.Equal(new Size(fitWidth, fitHeight), form.MakeImageFit(picture, 400, 300).Size);
 			}
 		}
+
+		[Fact]
+		public void SaveAndNextKeepsTheFirstStateOnceAndMovesOn()
+		{
+			string dir = Ui.Folder("harbour.jpg", "market.jpg");
+			string harbour = Path.Combine(dir, "harbour.jpg");
+			byte[] first = File.ReadAllBytes(harbour);
+			using (MainForm form = Ui.Start(harbour))
+			{
+				TextBox description = Ui.Find<TextBox>(form, "textBoxDescription");
+				Button write = Ui.Find<Button>(form, "buttonWrite");
+				Assert.False(write.Enabled);
+				for (int save = 0; save < 2; save++)
+				{
+					description.Text = "Quay " + save;
+					Ui.Raise(description, "OnKeyPress", new KeyPressEventArgs('y'));
+					Assert.True(write.Enabled);
+					write.PerformClick();
+					Assert.Equal(first, File.ReadAllBytes(harbour + "_org"));
+					Assert.False(File.Exists(harbour + "_temp"));
+					using (Image saved = Image.FromFile(harbour)) Assert.Equal(new Size(64, 48), saved.Size);
+					AssertShows(form, "market.jpg", "Market", "fish and bread");
+					Assert.False(write.Enabled);
+					Ui.Find<Button>(form, "buttonBack").PerformClick();
+				}
+			}
+		}
 	}
 }
