@@ -329,7 +329,7 @@ namespace EXIFWriter
 					if (Regex.IsMatch(exifString[0]+exifString[1], searchString))
 					{
 						nrMatch = nrMatch + 1;
-						addItem(image, imagePath, exifString[1], exifString[0]);
+						addItem(image, imagePath, exifString[0], exifString[1]);
 						labelNrMatches.Text = "Number of matches: "+nrMatch;
 					}
 				}
