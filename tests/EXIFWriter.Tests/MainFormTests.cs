@@ -8,23 +8,15 @@ namespace EXIFWriter.Tests
 {
 	public class MainFormTests
 	{
-		static void AssertShows(MainForm form, string file, string description, string comment)
-		{
-			Assert.EndsWith(" - File: " + file, form.Text);
-			Assert.NotNull(Ui.Find<PictureBox>(form, "pictureBox1").Image);
-			Assert.Equal(description, Ui.Find<TextBox>(form, "textBoxDescription").Text);
-			Assert.Equal(comment, Ui.Find<TextBox>(form, "textBoxUserComment").Text);
-		}
-
 		[Theory]
-		[InlineData("harbour.jpg", "Harbour", "boats and sails é")] // comment with the UNICODE header
-		[InlineData("market.jpg", "Market", "fish and bread")]      // comment with the ASCII header
-		public void StartShowsThePictureWithItsFields(string file, string description, string comment)
+		[InlineData("harbour.jpg")] // comment with the UNICODE header
+		[InlineData("market.jpg")]  // comment with the ASCII header
+		public void StartShowsThePictureWithItsFields(string file)
 		{
 			string dir = Ui.Folder("harbour.jpg", "market.jpg");
 			using (MainForm form = Ui.Start(Path.Combine(dir, file)))
 			{
-				AssertShows(form, file, description, comment);
+				Ui.AssertShows(form, file);
 			}
 		}
 
@@ -34,26 +26,18 @@ namespace EXIFWriter.Tests
 			string dir = Ui.Folder("harbour.jpg", "market.jpg", "plain.jpg");
 			// The program keeps the order in which the folder lists its pictures.
 			string[] files = new DirectoryInfo(dir).GetFiles("*.jpg").Select(f => f.Name).ToArray();
-			string[][] fields = {
-				new[] { "harbour.jpg", "Harbour", "boats and sails é" },
-				new[] { "market.jpg", "Market", "fish and bread" },
-				new[] { "plain.jpg", "", "" } };
 			using (MainForm form = Ui.Start(Path.Combine(dir, files[0])))
 			{
 				Button next = Ui.Find<Button>(form, "buttonNext");
-				System.Action<int> assertShows = i => {
-					string[] f = fields.Single(x => x[0] == files[i]);
-					AssertShows(form, f[0], f[1], f[2]);
-				};
 				Ui.Find<Button>(form, "buttonBack").PerformClick();
-				assertShows(2);
+				Ui.AssertShows(form, files[2]);
 				foreach (int i in new[] { 0, 1, 2, 0 })
 				{
 					next.PerformClick();
-					assertShows(i);
+					Ui.AssertShows(form, files[i]);
 				}
 				Ui.Raise(next, "OnKeyPress", new KeyPressEventArgs('\b'));
-				assertShows(2);
+				Ui.AssertShows(form, files[2]);
 			}
 		}
 
@@ -89,7 +73,7 @@ namespace EXIFWriter.Tests
 					Assert.Equal(first, File.ReadAllBytes(harbour + "_org"));
 					Assert.False(File.Exists(harbour + "_temp"));
 					using (Image saved = Image.FromFile(harbour)) Assert.Equal(new Size(64, 48), saved.Size);
-					AssertShows(form, "market.jpg", "Market", "fish and bread");
+					Ui.AssertShows(form, "market.jpg");
 					Assert.False(write.Enabled);
 					Ui.Find<Button>(form, "buttonBack").PerformClick();
 				}

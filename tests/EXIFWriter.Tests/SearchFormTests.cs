@@ -94,9 +94,7 @@ namespace EXIFWriter.Tests
 			ListView list = Ui.Find<ListView>(search, "listView1");
 			list.Items[0].Selected = true;
 			Ui.Raise(list, "OnDoubleClick", EventArgs.Empty);
-			Assert.EndsWith(" - File: market.jpg", main.Text);
-			Assert.Equal("Market", Ui.Find<TextBox>(main, "textBoxDescription").Text);
-			Assert.Equal("fish and bread", Ui.Find<TextBox>(main, "textBoxUserComment").Text);
+			Ui.AssertShows(main, "market.jpg");
 		}
 	}
 }

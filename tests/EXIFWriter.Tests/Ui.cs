@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -23,6 +24,21 @@ namespace EXIFWriter.Tests
 		public static void Raise(Control control, string onEvent, EventArgs e)
 		{
 			typeof(Control).GetMethod(onEvent, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+		}
+
+		/// <summary>The description and the comment that each test picture holds.</summary>
+		public static readonly Dictionary<string, string[]> Fields = new Dictionary<string, string[]> {
+			{ "harbour.jpg", new[] { "Harbour", "boats and sails é" } }, // comment with the UNICODE header
+			{ "market.jpg", new[] { "Market", "fish and bread" } },      // comment with the ASCII header
+			{ "plain.jpg", new[] { "", "" } } };
+
+		/// <summary>Asserts that the main window shows a test picture with its two fields.</summary>
+		public static void AssertShows(MainForm form, string file)
+		{
+			Assert.EndsWith(" - File: " + file, form.Text);
+			Assert.NotNull(Find<PictureBox>(form, "pictureBox1").Image);
+			Assert.Equal(Fields[file][0], Find<TextBox>(form, "textBoxDescription").Text);
+			Assert.Equal(Fields[file][1], Find<TextBox>(form, "textBoxUserComment").Text);
 		}
 
 		/// <summary>Copies test pictures into a new folder: "harbour.jpg" or "sub/market.jpg".</summary>
