@@ -262,7 +262,9 @@ namespace EXIFWriter
 			image=System.Drawing.Image.FromFile(m_fileName);
 			// The panel height is subtracted because the picture box fills the whole form and the
 			// panel covers its lower part.
+			Image shown=pictureBox1.Image;
 			pictureBox1.Image=MakeImageFit(image,pictureBox1.Width,pictureBox1.Height-panel1.Height);
+			if( shown!=null ) shown.Dispose();
 		}
 		
 		void ButtonNextClick(object sender, System.EventArgs e)
@@ -299,7 +301,7 @@ namespace EXIFWriter
 		}
 		void checkSave(){
 			// The Save button doubles as the dirty flag: it is enabled only after a key press in a
-			// text field and disabled after each load or save.
+			// text field while a picture is open, and disabled after each load or save.
 			if( buttonWrite.Enabled==false ) return;
 			// The default button is No, so pressing Enter discards the changes.
 			if( MessageBox.Show("Do you want to save changes?", "Save changes?", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2 )==DialogResult.Yes ){
@@ -446,6 +448,7 @@ namespace EXIFWriter
 				// Only the first property of the template image is used; the template file must
 				// hold at least one, or this index throws.
 				propItem=im1.PropertyItems[0];
+				im1.Dispose();
 				//reset template
 				propItem.Id=0;
 				propItem.Type=0;
@@ -498,8 +501,8 @@ namespace EXIFWriter
 		private void UserChangedTextField(object sender, KeyPressEventArgs e)
 		{
 			// Only key presses mark the fields as changed; text pasted with the mouse does not
-			// enable saving.
-			buttonWrite.Enabled=true;
+			// enable saving. Before a picture is opened there is nothing to save to.
+			buttonWrite.Enabled=m_fileName!="";
 		}
 		
 		void ButtonOpenClick(object sender, System.EventArgs e)
@@ -511,6 +514,7 @@ namespace EXIFWriter
 			OpenPictureFile();
 		}
 		public void ShowPicture(string fileName){
+			checkSave();
 			m_fileName=fileName.Substring(fileName.LastIndexOf(Path.DirectorySeparatorChar)+1);
 			m_workingDir=fileName.Substring(0,fileName.LastIndexOf(Path.DirectorySeparatorChar));
 			OpenPictureFile();
@@ -567,9 +571,8 @@ namespace EXIFWriter
 			double w1=(double)bit.Width;
 			double hwanted=1;
 			
-			// With equal heights the bitmap is copied unscaled even when it is wider than the
-			// frame.
-			if(h==h1) return new Bitmap(bit, bit.Width, bit.Height); // no resize required
+			// With equal heights the bitmap is copied unscaled unless it is wider than the frame.
+			if(h==h1 && w1<=w) return new Bitmap(bit, bit.Width, bit.Height); // no resize required
 
 			if(h>h1) // enlarge
 			 hwanted=(double)h/h1;

@@ -299,14 +299,18 @@ namespace EXIFWriter
 		{
 			int nrMatch = 0;
 			string searchString = textBoxSearch.Text;
-			// This runs on the worker thread started by ButtonSearchClick. It resets the progress
+			// This runs on the worker thread started by ButtonSearchClick, so every change to the
+			// controls is handed to the window's own thread through Invoke. It resets the progress
 			// bar, the list and the thumbnails before each search.
-			progressBar.Value = 0;
-			listView1.Items.Clear();
-			imageList1.Images.Clear();
-			labelNrMatches.Text = "Number of matches: ";
+			Invoke((MethodInvoker)delegate 
+			{
+				progressBar.Value = 0;
+				listView1.Items.Clear();
+				imageList1.Images.Clear();
+				labelNrMatches.Text = "Number of matches: ";
+			});
 			ArrayList list = FindJpgFiles(linkLabelDirectory.Text);
-			progressBar.Value = progressBar.Maximum/11;
+			Invoke((MethodInvoker)delegate { progressBar.Value = progressBar.Maximum/11; });
 			// The first eleventh of the bar (110000 / 11 = 10000) stands for listing the files,
 			// and the remaining 100000 is shared out per file. For example, 400 files give 250
 			// steps each. Integer division can leave a remainder, and with no files the step is
@@ -320,17 +324,23 @@ namespace EXIFWriter
 				try 
 				{
 					imagePath = enumerator.Current.ToString();
-					// The image is kept as the thumbnail when the picture matches.
-					Image image = Image.FromFile(imagePath);
-					exifString = ReadEXIFInImage(image);
-					// A field that was not found stays null, and concatenating null gives an empty
-					// string, so a picture still matches on the other field. The search text is
-					// used as a regular expression pattern.
-					if (Regex.IsMatch(exifString[0]+exifString[1], searchString))
+					// The image is disposed after each file, so the file is released; a matching
+					// picture leaves a thumbnail copy in the list.
+					using (Image image = Image.FromFile(imagePath))
 					{
-						nrMatch = nrMatch + 1;
-						addItem(image, imagePath, exifString[0], exifString[1]);
-						labelNrMatches.Text = "Number of matches: "+nrMatch;
+						exifString = ReadEXIFInImage(image);
+						// A field that was not found stays null, and concatenating null gives an
+						// empty string, so a picture still matches on the other field. The search
+						// text is used as a regular expression pattern.
+						if (Regex.IsMatch(exifString[0]+exifString[1], searchString))
+						{
+							nrMatch = nrMatch + 1;
+							Invoke((MethodInvoker)delegate 
+							{
+								addItem(new Bitmap(image, imageList1.ImageSize), imagePath, exifString[0], exifString[1]);
+								labelNrMatches.Text = "Number of matches: "+nrMatch;
+							});
+						}
 					}
 				}
 				catch (Exception ex)
@@ -339,11 +349,14 @@ namespace EXIFWriter
 					// advances for it.
 					ex.GetType();
 				}
-				progressBar.Value = progressBar.Value + progressStep;
+				Invoke((MethodInvoker)delegate { progressBar.Value = progressBar.Value + progressStep; });
 			}
 			// Setting the bar to Maximum covers any remainder left by the integer step.
-			progressBar.Value = progressBar.Maximum;
-			buttonSearch.Enabled = true;
+			Invoke((MethodInvoker)delegate 
+			{
+				progressBar.Value = progressBar.Maximum;
+				buttonSearch.Enabled = true;
+			});
 		}
 		private String[] ReadEXIFInImage(System.Drawing.Image image)
 		{
@@ -458,9 +471,16 @@ namespace EXIFWriter
 		{
 			ArrayList list = new ArrayList();
 			String extension = "*.jpg";
-			// A missing folder gives an empty list instead of an exception.
+			// A missing or unreadable folder gives an empty list instead of an exception.
 			if (!Directory.Exists(path)) return list;
-			list.AddRange(Directory.GetFiles(path, extension));
+			try 
+			{
+				list.AddRange(Directory.GetFiles(path, extension));
+			} 
+			catch (UnauthorizedAccessException) 
+			{
+				return list;
+			}
 
 			// Subfolders are searched recursively, depth first, only when the check box is set.
 			if (checkBoxSubDir.Checked) 

@@ -59,6 +59,12 @@ namespace EXIFWriter.Tests
 			string dir = Ui.Folder("harbour.jpg", "market.jpg");
 			string harbour = Path.Combine(dir, "harbour.jpg");
 			byte[] first = File.ReadAllBytes(harbour);
+			using (MainForm none = Ui.Start(null))
+			{
+				// With no picture open, typing leaves nothing to save.
+				Ui.Raise(Ui.Find<TextBox>(none, "textBoxDescription"), "OnKeyPress", new KeyPressEventArgs('y'));
+				Assert.False(Ui.Find<Button>(none, "buttonWrite").Enabled);
+			}
 			using (MainForm form = Ui.Start(harbour))
 			{
 				TextBox description = Ui.Find<TextBox>(form, "textBoxDescription");

@@ -15,6 +15,8 @@ namespace EXIFWriter.Tests
 
 		public SearchFormTests()
 		{
+			// A control that the search thread touches directly then throws, as under a debugger on Windows.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			// Search... creates the search window and hands it the main window.
 			Ui.Find<Button>(main, "buttonSearch").PerformClick();
 			search = Application.OpenForms.OfType<SearchForm>().Single();
@@ -24,20 +26,25 @@ namespace EXIFWriter.Tests
 
 		public void Dispose()
 		{
+			Control.CheckForIllegalCrossThreadCalls = false;
 			search.Dispose();
 			main.Dispose();
 		}
 
 		/// <summary>
-		/// Runs a search and waits for its thread; returns each result's columns, without the zero
-		/// byte that closes a description.
+		/// Runs a search and waits for its thread, handling the window's messages meanwhile; returns
+		/// each result's columns, without the zero byte that closes a description.
 		/// </summary>
 		string[][] Search(string text)
 		{
 			Ui.Find<TextBox>(search, "textBoxSearch").Text = text;
 			Button button = Ui.Find<Button>(search, "buttonSearch");
 			button.PerformClick();
-			for (int waited = 0; !button.Enabled && waited < 10000; waited += 10) Thread.Sleep(10);
+			for (int waited = 0; !button.Enabled && waited < 10000; waited += 10)
+			{
+				Application.DoEvents();
+				Thread.Sleep(10);
+			}
 			Assert.True(button.Enabled);
 			ProgressBar progress = Ui.Find<ProgressBar>(search, "progressBar");
 			Assert.Equal(progress.Maximum, progress.Value);
