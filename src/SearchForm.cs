@@ -335,9 +335,11 @@ namespace EXIFWriter
 						if (Regex.IsMatch(exifString[0]+exifString[1], searchString))
 						{
 							nrMatch = nrMatch + 1;
+							// The thumbnail is scaled here, so the window's thread only adds it.
+							Image thumbnail = new Bitmap(image, imageList1.ImageSize);
 							Invoke((MethodInvoker)delegate 
 							{
-								addItem(new Bitmap(image, imageList1.ImageSize), imagePath, exifString[0], exifString[1]);
+								addItem(thumbnail, imagePath, exifString[0], exifString[1]);
 								labelNrMatches.Text = "Number of matches: "+nrMatch;
 							});
 						}
