@@ -397,7 +397,7 @@ namespace EXIFWriter
 			}
 			string filename=m_fileName+"_temp";
 			encoderParameters = new EncoderParameters(1);
-			encoderParam=new EncoderParameter(enc, 13L); //Transformation=13
+			encoderParam=new EncoderParameter(enc, (long)EncoderValue.TransformRotate90);
 			encoderParameters.Param[0] = encoderParam;
 			// The edited image is saved to a side file first, because GDI+ keeps the source file
 			// locked while the Image opened with FromFile is alive, so it cannot be written over
@@ -417,7 +417,7 @@ namespace EXIFWriter
 			// free after the move.
 			image=System.Drawing.Image.FromFile(filename);
 			encoderParameters = new EncoderParameters(1);
-			encoderParam=new EncoderParameter(enc, 15L); //Transformation=15
+			encoderParam=new EncoderParameter(enc, (long)EncoderValue.TransformRotate270);
 			encoderParameters.Param[0] = encoderParam;
 			image.Save(m_fileName, codecInfoJpeg, encoderParameters);
 			// The image is left null after a save; callers must run showImage before touching it
@@ -616,7 +616,7 @@ namespace EXIFWriter
 			// or does nothing.
 			switch((Keys)e.KeyChar){
 				case Keys.Left://37:
-				case (Keys)166:
+				case Keys.BrowserBack:
 				case Keys.Up://38:
 				case Keys.Back:
 					ButtonBackClick(null,null);
@@ -624,7 +624,7 @@ namespace EXIFWriter
 			}
 			switch((Keys)e.KeyChar){
 				case Keys.Right://39:
-				case (Keys)167:
+				case Keys.BrowserForward:
 				case Keys.Down://40:
 					ButtonNextClick(null,null);
 				break;
