@@ -369,7 +369,6 @@ namespace EXIFWriter
 			// A new description tag is added only when the box holds text, so an empty field never
 			// creates a tag, though an existing one is overwritten with just the zero byte.
 			if( existingDescriptionFound==false && textBoxDescription.Text.Length>0 ){
-				int indexOfDescription=image.PropertyItems.Length;
 				PropertyItem pi=makePropertyItem();
 				pi.Id=270;
 				pi.Type=2;
@@ -565,24 +564,24 @@ namespace EXIFWriter
 		public Bitmap MakeImageFit(Image bit, int frameWidth, int frameHeight) // resample any bitmap, preserves ratio.
 		{
 			if( frameWidth<=0 || frameHeight<=0 ) return new Bitmap(bit, bit.Width, bit.Height);
-			double h=(double)frameHeight;
-			double w=(double)frameWidth;
-			double h1=(double)bit.Height;
-			double w1=(double)bit.Width;
+			double h=frameHeight;
+			double w=frameWidth;
+			double h1=bit.Height;
+			double w1=bit.Width;
 			double hwanted=1;
 			
 			// With equal heights the bitmap is copied unscaled unless it is wider than the frame.
 			if(h==h1 && w1<=w) return new Bitmap(bit, bit.Width, bit.Height); // no resize required
 
 			if(h>h1) // enlarge
-			 hwanted=(double)h/h1;
+			 hwanted=h/h1;
 			else    // shrink
-			 hwanted=(double)h/h1;
+			 hwanted=h/h1;
 			
 			// If scaling to the frame height makes it too wide, width becomes the limit instead; a
 			// 2000x1000 image in a 400x300 frame gives factor 0.3, then 0.2, producing 400x200.
 			if(w1*hwanted>w){ // if error fix ratio
-			 hwanted=(double)w/w1;
+			 hwanted=w/w1;
 			}
 			
 			return new Bitmap(bit,Convert.ToInt32(hwanted*w1),Convert.ToInt32(hwanted*h1));
@@ -597,8 +596,7 @@ namespace EXIFWriter
 				// The picture is opened only when both the folder and the file name parts are
 				// non-empty.
 				if( m_fileName!="" && m_workingDir!="" ) OpenPictureFile();
-			}catch(Exception e){
-				e.GetType();
+			}catch(Exception){
 				// On any failure the names are cleared so the navigation buttons stay inactive.
 				m_fileName="";
 				m_workingDir="";
@@ -651,8 +649,7 @@ namespace EXIFWriter
 			if( sf!=null ){
 				try{
 					sf.ClosingForm(null, null);
-				}catch(Exception ex){
-					ex.GetType();
+				}catch(Exception){
 				}
 			}
 		}

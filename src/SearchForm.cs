@@ -65,7 +65,7 @@ namespace EXIFWriter
 			{
 				linkLabelDirectory.Text = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
 			} 
-			catch (Exception e) 
+			catch (Exception) 
 			{
 				linkLabelDirectory.Text= @"c:\";
 			}
@@ -345,11 +345,10 @@ namespace EXIFWriter
 						}
 					}
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					// Any picture that fails to load or parse is skipped, and the progress still
 					// advances for it.
-					ex.GetType();
 				}
 				Invoke((MethodInvoker)delegate { progressBar.Value = progressBar.Value + progressStep; });
 			}
@@ -422,7 +421,7 @@ namespace EXIFWriter
 				folderBrowserDialog.SelectedPath = linkLabelDirectory.Text;
 				r = folderBrowserDialog.ShowDialog();
 			} 
-			catch (Exception e1) 
+			catch (Exception) 
 			{
 				folderBrowserDialog.SelectedPath = @"c:\";
 				r = folderBrowserDialog.ShowDialog();
@@ -517,9 +516,8 @@ namespace EXIFWriter
 					searchThread.Abort();
 				}
 			} 
-			catch (Exception exc) 
+			catch (Exception) 
 			{
-				exc.GetType();
 			}
 			    
 		}
